@@ -615,3 +615,135 @@ public enum TypeClassement
     Inconnu = 3,
 }
 }
+
+namespace ControleTemps {
+/// <summary>Le contenu signe d'une mise a jour (manifeste de version.json).</summary>
+public class Manifeste
+{
+    public string Produit;
+    public string Version;
+    public string Sha256;
+    public string Url;
+    public long Seq;
+    public long Taille;
+    public long PublieLe;
+}
+
+/// <summary>La decision sur une mise a jour : acceptee, installee ou refusee (Code).</summary>
+public class ResultatMaj
+{
+    public bool Accepte;
+    public bool Installee;
+    public string Code;
+    public string Message;
+    public Manifeste Manifeste;
+
+    public static ResultatMaj Non(string code, string message)
+    {
+        return new ResultatMaj { Accepte = false, Code = code, Message = message };
+    }
+}
+
+/// <summary>Un site ou une appli de la liste des parents.</summary>
+public class ElementRegle
+{
+    public string Cle = "";
+    /// <summary>"site" ou "appli".</summary>
+    public string Type = "";
+    public string Valeur = "";
+    public string Nom = "";
+    /// <summary>Negatif : pas de limite propre ; 0 : interdit ; positif : minutes par jour.</summary>
+    public int Minutes;
+    public bool CompteDansTemps;
+}
+
+/// <summary>Les regles des parents pour un enfant, telles que le serveur les envoie.</summary>
+public class Regles
+{
+    /// <summary>"par_jour", sinon semaine et week-end.</summary>
+    public string Mode = "";
+    public int SemaineMin;
+    public int WeekendMin;
+    /// <summary>Le quota de chaque jour, lundi en premier.</summary>
+    public int[] ParJourMin = new int[7];
+    public int BonusMaxJour;
+    public bool PlagesActif;
+    /// <summary>Pour chaque jour, lundi en premier, les plages {debut, fin} en minutes depuis minuit.</summary>
+    public List<int[]>[] Plages = { new List<int[]>(), new List<int[]>(), new List<int[]>(),
+        new List<int[]>(), new List<int[]>(), new List<int[]>(), new List<int[]>() };
+    /// <summary>Negatif : hors-temps illimite.</summary>
+    public int HorsTempsMax = -1;
+    public List<ElementRegle> Liste = new List<ElementRegle>();
+    public string PageOuverture = "";
+    /// <summary>"permis" ou "bloque".</summary>
+    public string HorsListe = "permis";
+
+    /// <summary>Lit le JSON des regles ; une cle absente garde sa valeur par defaut.</summary>
+    public static Regles Lire(Dictionary<string, object> o)
+    {
+        Regles r = new Regles();
+        r.Mode = J.Texte(o, "mode", r.Mode);
+        r.SemaineMin = J.Entier(o, "semaine_min", 0);
+        r.WeekendMin = J.Entier(o, "weekend_min", 0);
+        int i = 0;
+        foreach (object m in J.Liste(o, "par_jour_min"))
+            if (i < 7) r.ParJourMin[i++] = J.Entier(m, 0);
+        r.BonusMaxJour = J.Entier(o, "bonus_max_jour", 0);
+        r.PlagesActif = J.Booleen(o, "plages_actif");
+        i = 0;
+        foreach (object jour in J.Liste(o, "plages"))
+        {
+            if (i >= 7) break;
+            foreach (object p in J.Liste(jour))
+            {
+                List<object> bornes = J.Liste(p);
+                if (bornes.Count == 2) r.Plages[i].Add(new[] { J.Entier(bornes[0], 0), J.Entier(bornes[1], 0) });
+            }
+            i++;
+        }
+        r.HorsTempsMax = J.Entier(o, "hors_temps_max", -1);
+        r.HorsListe = J.Texte(o, "hors_liste", r.HorsListe);
+        r.PageOuverture = J.Texte(o, "page_ouverture", r.PageOuverture);
+        foreach (object x in J.Liste(o, "liste"))
+        {
+            Dictionary<string, object> e = x as Dictionary<string, object>;
+            if (e == null) continue;
+            r.Liste.Add(new ElementRegle {
+                Cle = J.Texte(e, "cle", ""), Type = J.Texte(e, "type", ""),
+                Valeur = J.Texte(e, "valeur", ""), Nom = J.Texte(e, "nom", ""),
+                Minutes = J.Entier(e, "minutes", 0), CompteDansTemps = J.Booleen(e, "compte_dans_temps") });
+        }
+        return r;
+    }
+}
+
+/// <summary>L'heure locale du poste : jour de la semaine (1 = lundi), minute depuis minuit,
+/// et la cle du jour "yyyy-MM-dd".</summary>
+public class HeureLocale
+{
+    public int JourSemaine;
+    public int Minute;
+    public string Jour;
+}
+
+/// <summary>Le calcul du temps restant (Moteur.Calculer), en minutes.</summary>
+public class Calcul
+{
+    public int Q, B, U, R, Rp, Rstar, HtMax, HtUtilise, Hr;
+}
+
+/// <summary>Ce qu'on a vu a l'ecran, rapporte aux regles.</summary>
+public class Classement
+{
+    public TypeClassement Type;
+    public ElementRegle Element;
+    /// <summary>"douteux:appli" pour un programme a signaler.</summary>
+    public string Note;
+    public bool VideParInactivite;
+
+    public static Classement De(TypeClassement type)
+    {
+        return new Classement { Type = type };
+    }
+}
+}
