@@ -27,14 +27,14 @@ namespace ControleTemps.Stubs
             }
             if (args.Length >= 2 && args[0] == "poste")
                 return PosteSimule.Executer(args[1], arret);
-            if (args.Length >= 6 && args[0] == "publier")
+            if (args.Length >= 7 && args[0] == "publier")
             {
-                Console.WriteLine("cle_maj : " + Publication.Publier(args[1], args[2], args[3], long.Parse(args[4]), args[5]));
+                Console.WriteLine("cle_maj : " + Publication.Publier(args[1], args[2], args[3], args[4], long.Parse(args[5]), args[6]));
                 return 0;
             }
             Console.Error.WriteLine("Stubs.exe serveur <port> <famille.json> [dossier des mises a jour]");
             Console.Error.WriteLine("Stubs.exe poste <dossier avec config.json et poste.json>");
-            Console.Error.WriteLine("Stubs.exe publier <dossier des mises a jour> <exe> <version> <seq> <url de base>");
+            Console.Error.WriteLine("Stubs.exe publier <fichier de la cle privee> <dossier des mises a jour> <exe> <version> <seq> <url de base>");
             return 2;
         }
     }

@@ -1,7 +1,7 @@
 // Stand-in for the publisher's side of the updates, which is not part of this project: a P-256
-// key made for the occasion (kept in <folder>/cle-privee.txt), a manifest signed with it in
-// version.json, and the exe copied beside it, all in the folder that the server stand-in serves
-// under /maj/.
+// key made for the occasion (kept in a file of its own, outside the served folder), a manifest
+// signed with it in version.json, and the exe copied beside it, in the folder that the server
+// stand-in serves under /maj/.
 using System;
 using System.IO;
 using System.Security.Cryptography;
@@ -19,16 +19,14 @@ namespace ControleTemps.Stubs
     {
         private static readonly ECDomainParameters Courbe = new ECDomainParameters(ECNamedCurveTable.GetByName("P-256"));
 
-        /// <summary>La clé privée du dossier, créée à la première demande.</summary>
-        public static ECPrivateKeyParameters Cle(string dossier)
+        /// <summary>La clé privée du fichier, créée à la première demande.</summary>
+        public static ECPrivateKeyParameters Cle(string fichier)
         {
-            string fichier = Path.Combine(dossier, "cle-privee.txt");
             if (File.Exists(fichier))
                 return new ECPrivateKeyParameters(new BigInteger(1, Convert.FromBase64String(File.ReadAllText(fichier).Trim())), Courbe);
             ECKeyPairGenerator g = new ECKeyPairGenerator();
             g.Init(new ECKeyGenerationParameters(Courbe, new SecureRandom()));
             ECPrivateKeyParameters cle = (ECPrivateKeyParameters)g.GenerateKeyPair().Private;
-            Directory.CreateDirectory(dossier);
             File.WriteAllText(fichier, Convert.ToBase64String(cle.D.ToByteArrayUnsigned()));
             return cle;
         }
@@ -54,9 +52,10 @@ namespace ControleTemps.Stubs
         /// <summary>
         /// Copie l'exe dans le dossier, écrit version.json pour lui et rend la clé publique.
         /// </summary>
-        public static string Publier(string dossier, string exe, string version, long seq, string urlBase)
+        public static string Publier(string fichierCle, string dossier, string exe, string version, long seq, string urlBase)
         {
-            ECPrivateKeyParameters cle = Cle(dossier);
+            ECPrivateKeyParameters cle = Cle(fichierCle);
+            Directory.CreateDirectory(dossier);
             string nom = "ControleTemps-" + version + ".exe";
             byte[] contenu = File.ReadAllBytes(exe);
             File.WriteAllBytes(Path.Combine(dossier, nom), contenu);

@@ -149,7 +149,7 @@ namespace ControleTemps
         [Fact]
         public void MiseAJour_accepte_la_bonne_signature_et_refuse_un_octet_change_ou_un_seq_vu()
         {
-            ECPrivateKeyParameters cle = Publication.Cle(dossier);
+            ECPrivateKeyParameters cle = Publication.Cle(Path.Combine(dossier, "cle.txt"));
             MiseAJourSignee m = new MiseAJourSignee(dossier, Path.Combine(dossier, "a.exe"), "1.0.0", 5,
                 Publication.ClePublique(cle), BaseMaj);
             byte[] bon = VersionJson(cle, "1.1.0", 6, new byte[] { 1 });
@@ -166,7 +166,7 @@ namespace ControleTemps
         [Fact]
         public void MiseAJour_installe_puis_revient_en_arriere_apres_trois_demarrages_rates()
         {
-            ECPrivateKeyParameters cle = Publication.Cle(dossier);
+            ECPrivateKeyParameters cle = Publication.Cle(Path.Combine(dossier, "cle.txt"));
             string exe = Path.Combine(dossier, "ControleTemps.exe");
             File.WriteAllText(exe, "v1");
             byte[] v2 = Encoding.UTF8.GetBytes("v2");
