@@ -48,6 +48,9 @@ namespace ControleTemps
             Classement c = Moteur.Classer(w, r);
             Assert.True(c.Type == TypeClassement.Vide && c.VideParInactivite);
             Assert.Equal(TypeClassement.Element, Moteur.Classer(w, r, true).Type);
+            w.Url = "https://m.youtube.com/watch?v=1";
+            Assert.Equal(TypeClassement.Element, Moteur.Classer(w, r).Type);
+            w.Url = "https://notyoutube.com/";
             w.Autres[0].PleinEcran = true;
             Assert.Equal(TypeClassement.Element, Moteur.Classer(w, r).Type);
             Assert.Equal(TypeClassement.Inconnu, Moteur.Classer(null, r).Type);
