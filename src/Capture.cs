@@ -44,11 +44,8 @@ namespace ControleTemps
         public static bool EstVideo(ResultatCapture w)
         {
             if (Array.IndexOf(Lecteurs, Moteur.NormaliserAppli(w.Appli)) >= 0) return true;
-            string x = Moteur.NormaliserUrl(w.Url);
-            int fin = x.IndexOfAny(new[] { '/', '?', '#', ':' });
-            string hote = fin < 0 ? x : x.Substring(0, fin);
             foreach (string site in SitesVideo)
-                if (hote == site || hote.EndsWith("." + site, StringComparison.Ordinal)) return true;
+                if (Moteur.CorrespondSite(w.Url, "", new ElementRegle { Valeur = site })) return true;
             return false;
         }
 

@@ -57,15 +57,21 @@ namespace ControleTemps
             return v is bool && (bool)v;
         }
 
+        /// <summary>Les types qu'un nombre JSON prend à la lecture.</summary>
+        private static bool EstNombre(object v)
+        {
+            return v is int || v is long || v is decimal || v is double;
+        }
+
         public static double Nombre(object v)
         {
-            return v is int || v is long || v is decimal || v is double ? Convert.ToDouble(v) : 0.0;
+            return EstNombre(v) ? Convert.ToDouble(v) : 0.0;
         }
 
         public static long Long(Dictionary<string, object> o, string cle, long defaut)
         {
             object v = Valeur(o, cle);
-            return v is int || v is long || v is decimal || v is double ? (long)Nombre(v) : defaut;
+            return EstNombre(v) ? (long)Nombre(v) : defaut;
         }
 
         public static int Entier(Dictionary<string, object> o, string cle, int defaut)
@@ -75,7 +81,7 @@ namespace ControleTemps
 
         public static int Entier(object v, int defaut)
         {
-            return v is int || v is long || v is decimal || v is double ? (int)Nombre(v) : defaut;
+            return EstNombre(v) ? (int)Nombre(v) : defaut;
         }
 
         public static List<object> Liste(Dictionary<string, object> o, string cle)
