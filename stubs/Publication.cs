@@ -37,10 +37,19 @@ namespace ControleTemps.Stubs
             return Convert.ToBase64String(Courbe.G.Multiply(cle.D).Normalize().GetEncoded(false));
         }
 
-        /// <summary>version.json : le manifeste et sa signature r||s, en base64.</summary>
-        public static string VersionJson(ECPrivateKeyParameters cle, string manifeste)
+        /// <summary>
+        /// version.json pour ce contenu : le manifeste (empreinte, taille, adresse) et sa
+        /// signature r||s, en base64.
+        /// </summary>
+        public static string VersionJson(ECPrivateKeyParameters cle, string version, long seq, byte[] contenu, string url)
         {
-            byte[] m = Encoding.UTF8.GetBytes(manifeste);
+            string sha;
+            using (SHA256 h = SHA256.Create())
+                sha = BitConverter.ToString(h.ComputeHash(contenu)).Replace("-", "").ToLowerInvariant();
+            byte[] m = Encoding.UTF8.GetBytes(J.Ecrire(new System.Collections.Generic.Dictionary<string, object> {
+                { "produit", MiseAJourSignee.ProduitAttendu }, { "version", version }, { "seq", seq },
+                { "sha256", sha }, { "taille", contenu.LongLength }, { "url", url },
+                { "publie_le", DateTimeOffset.UtcNow.ToUnixTimeSeconds() } }));
             ISigner s = SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
             s.Init(true, cle);
             s.BlockUpdate(m, 0, m.Length);
@@ -59,14 +68,7 @@ namespace ControleTemps.Stubs
             string nom = "ControleTemps-" + version + ".exe";
             byte[] contenu = File.ReadAllBytes(exe);
             File.WriteAllBytes(Path.Combine(dossier, nom), contenu);
-            string sha;
-            using (SHA256 h = SHA256.Create())
-                sha = BitConverter.ToString(h.ComputeHash(contenu)).Replace("-", "").ToLowerInvariant();
-            string manifeste = J.Ecrire(new System.Collections.Generic.Dictionary<string, object> {
-                { "produit", MiseAJourSignee.ProduitAttendu }, { "version", version }, { "seq", seq },
-                { "sha256", sha }, { "taille", contenu.LongLength }, { "url", urlBase + nom },
-                { "publie_le", (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds } });
-            File.WriteAllText(Path.Combine(dossier, "version.json"), VersionJson(cle, manifeste));
+            File.WriteAllText(Path.Combine(dossier, "version.json"), VersionJson(cle, version, seq, contenu, urlBase + nom));
             return ClePublique(cle);
         }
     }

@@ -154,7 +154,7 @@ namespace ControleTemps.Stubs
                 { "regles", J.Objet(enfant, "regles") }, { "bonus", J.Entier(enfant, "bonus", 0) },
                 { "bloque", J.Booleen(enfant, "bloque") }, { "minutes", minutes }, { "autres", autres },
                 { "photo", photo },
-                { "heure", (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds } };
+                { "heure", DateTimeOffset.UtcNow.ToUnixTimeSeconds() } };
         }
 
         private static string Detail(Dictionary<string, int> el)

@@ -141,12 +141,7 @@ namespace ControleTemps
         /// <summary>Un version.json signé par la clé du test pour ce contenu.</summary>
         private static byte[] VersionJson(ECPrivateKeyParameters cle, string version, long seq, byte[] contenu)
         {
-            string sha;
-            using (System.Security.Cryptography.SHA256 h = System.Security.Cryptography.SHA256.Create())
-                sha = BitConverter.ToString(h.ComputeHash(contenu)).Replace("-", "").ToLowerInvariant();
-            string m = "{\"produit\":\"temps-ecran-agent\",\"version\":\"" + version + "\",\"seq\":" + seq
-                + ",\"sha256\":\"" + sha + "\",\"taille\":" + contenu.Length + ",\"url\":\"" + BaseMaj + "v.exe\"}";
-            return Encoding.UTF8.GetBytes(Publication.VersionJson(cle, m));
+            return Encoding.UTF8.GetBytes(Publication.VersionJson(cle, version, seq, contenu, BaseMaj + "v.exe"));
         }
 
         [Fact]
