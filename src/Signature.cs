@@ -94,8 +94,9 @@ namespace ControleTemps
                 }
                 finally
                 {
-                    // The file structure is only needed during the call, so it is freed right
-                    // after.
+                    // The file structure and its native copy of the path are only needed during
+                    // the call, so both are freed right after.
+                    Marshal.DestroyStructure(pFileInfo, typeof(WINTRUST_FILE_INFO));
                     Marshal.FreeHGlobal(pFileInfo);
                 }
 

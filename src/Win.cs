@@ -336,7 +336,7 @@ namespace ControleTemps
             try
             {
                 // Falls back to C: when SystemDrive is not set.
-                string racine = Path.Combine(Environment.GetEnvironmentVariable("SystemDrive") ?? "C:", "Users");
+                string racine = Path.Combine((Environment.GetEnvironmentVariable("SystemDrive") ?? "C:") + @"\", "Users");
                 string[] dossiers = Directory.GetDirectories(racine);
                 string[] exclus = new string[] { "public", "default", "default user", "all users", "defaultuser0", "defaultuser100000" };
                 foreach (string d in dossiers)
