@@ -434,12 +434,12 @@ namespace ControleTemps
             while ((i = texte.IndexOf(mot, i,
                         StringComparison.OrdinalIgnoreCase)) >= 0)
             {
-                bool debut = i == 0
+                bool avant = i == 0
                     || !char.IsLetterOrDigit(texte[i - 1]);
                 int fin = i + mot.Length;
-                bool fin2 = fin >= texte.Length
+                bool apres = fin >= texte.Length
                     || !char.IsLetterOrDigit(texte[fin]);
-                if (debut && fin2) return true;
+                if (avant && apres) return true;
                 // Advancing by one retries overlapping occurrences. A boundary is any character
                 // that is not a letter or digit.
                 i++;
@@ -496,9 +496,9 @@ namespace ControleTemps
                     bool avant = i == 0
                         || "/.=:@&?#".IndexOf(h[i - 1]) >= 0;
                     int fin = i + mot.Length;
-                    bool endroit = fin >= h.Length
+                    bool apres = fin >= h.Length
                         || "/?#&:.".IndexOf(h[fin]) >= 0;
-                    if (avant && endroit) return true;
+                    if (avant && apres) return true;
                     i++;
                 }
             }
@@ -658,20 +658,20 @@ namespace ControleTemps
                     if (Capture.EstVideo(w) || w.PleinEcran) aregarder = true;
                 if (!aregarder)
                 {
-                    Classement vu = Classement.De(TypeClassement.Vide);
-                    vu.VideParInactivite = true;
-                    return vu;
+                    Classement vide = Classement.De(TypeClassement.Vide);
+                    vide.VideParInactivite = true;
+                    return vide;
                 }
             }
             // The comparison is strict, so on equal gravity the earliest candidate wins, with the
             // main window first.
-            int best = 0, gbest = -1;
+            int pire = 0, gravitePire = -1;
             for (int i = 0; i < candidats.Count; i++)
             {
                 int g = Gravite(candidats[i], regles);
-                if (g > gbest) { gbest = g; best = i; }
+                if (g > gravitePire) { gravitePire = g; pire = i; }
             }
-            Classement res = candidats[best];
+            Classement res = candidats[pire];
             // If the winning window has no note, the first note from any other window is carried
             // over, so a doubtful window is still reported when something else weighs more.
             if (res.Note == null)
@@ -886,7 +886,7 @@ namespace ControleTemps
             {
                 // Empty screens reset neither the tolerance nor the unknown streak. Permis here
                 // only reflects whether quota remains.
-                Verdict vu = Rien(); vu.Permis = e.Calcul.R > 0; return vu;
+                Verdict verdict = Rien(); verdict.Permis = e.Calcul.R > 0; return verdict;
             }
             if (c.Type == TypeClassement.Inconnu)
             {
