@@ -2,10 +2,9 @@ using System;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.IO;
-using System.ServiceProcess;
+using System.Collections;
 using System.Collections.Generic;
 using System.Net;
-using System.Threading;
 using System.Globalization;
 using System.Web.Script.Serialization;
 using System.Security.Cryptography;
@@ -142,13 +141,13 @@ public class MiseAJourSignee
             var o = new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(CheminMaj, Encoding.UTF8));
             long s;
             if (o.ContainsKey("seq_max") && EntierSur(o["seq_max"], out s) && s > e.SeqMax) e.SeqMax = s;
-            if (o.ContainsKey("seq_echoues") && o["seq_echoues"] is System.Collections.IEnumerable)
+            if (o.ContainsKey("seq_echoues") && o["seq_echoues"] is IEnumerable)
             {
-                foreach (var x in (System.Collections.IEnumerable)o["seq_echoues"]) { long v; if (EntierSur(x, out v)) e.SeqEchoues.Add(v); }
+                foreach (var x in (IEnumerable)o["seq_echoues"]) { long v; if (EntierSur(x, out v)) e.SeqEchoues.Add(v); }
             }
-            if (o.ContainsKey("versions_echouees") && o["versions_echouees"] is System.Collections.IEnumerable)
+            if (o.ContainsKey("versions_echouees") && o["versions_echouees"] is IEnumerable)
             {
-                foreach (var x in (System.Collections.IEnumerable)o["versions_echouees"]) { if (x is string) e.VersionsEchouees.Add((string)x); }
+                foreach (var x in (IEnumerable)o["versions_echouees"]) { if (x is string) e.VersionsEchouees.Add((string)x); }
             }
             e.Lu = true;
         }
@@ -293,15 +292,14 @@ public class MiseAJourSignee
             try
             {
                 if (m == null || contenu == null) return ResultatMaj.Non("erreur", "Installer : parametres vides");
-                bool tailOk = contenu.LongLength == m.Taille;
-                if (!tailOk) { var r0 = "Mise a jour " + m.Version + " refusee : taille differente"; Log(r0); return ResultatMaj.Non("refuse_taille", r0); }
+                if (contenu.LongLength != m.Taille) { var refus = "Mise a jour " + m.Version + " refusee : taille differente"; Log(refus); return ResultatMaj.Non("refuse_taille", refus); }
                 string sha;
                 // Hex gives lowercase output, and the manifest regex forces lowercase, so an
                 // ordinal comparison is enough.
                 using (var s = SHA256.Create()) sha = Hex(s.ComputeHash(contenu));
                 if (sha != m.Sha256)
                 {
-                    var r1 = "Mise a jour " + m.Version + " refusee : empreinte differente"; Log(r1); return ResultatMaj.Non("refuse_empreinte", r1);
+                    var refus = "Mise a jour " + m.Version + " refusee : empreinte differente"; Log(refus); return ResultatMaj.Non("refuse_empreinte", refus);
                 }
                 // The seq is checked again under the lock, because the download ran outside it and
                 // another call may have installed in the meantime.
@@ -313,15 +311,15 @@ public class MiseAJourSignee
                 // The copy is written next to exe, so the later move stays within one folder.
                 string cheminPreExe = exe + ".nouveau";
                 File.WriteAllBytes(cheminPreExe, contenu);
-                string sha2;
+                string shaEcrit;
                 // The hash is computed again on the bytes read back from disk, to catch a write
                 // that altered the content.
-                using (var s2 = SHA256.Create()) sha2 = Hex(s2.ComputeHash(File.ReadAllBytes(cheminPreExe)));
-                if (sha2 != m.Sha256)
+                using (var s = SHA256.Create()) shaEcrit = Hex(s.ComputeHash(File.ReadAllBytes(cheminPreExe)));
+                if (shaEcrit != m.Sha256)
                 {
                     try { File.Delete(cheminPreExe); } catch (Exception) { }
                     try { File.Delete(CheminNouveau); } catch (Exception) { }
-                    var r2 = "Mise a jour " + m.Version + " refusee : le fichier ecrit ne correspond plus a l'empreinte"; Log(r2); return ResultatMaj.Non("refuse_empreinte", r2);
+                    var refus = "Mise a jour " + m.Version + " refusee : le fichier ecrit ne correspond plus a l'empreinte"; Log(refus); return ResultatMaj.Non("refuse_empreinte", refus);
                 }
 
                 // pending.json pret AVANT le remplacement de l'exe
@@ -356,11 +354,11 @@ public class MiseAJourSignee
                 // A failure here is only logged. The install has already happened and is still
                 // reported as successful.
                 try { mem.SeqMax = m.Seq; EcrireMaj(mem); } catch (Exception e) { Log("seq_max non ecrit apres l'installation : " + e.Message); }
-                var out1 = "Mise a jour " + m.Version + " installee";
-                Log(out1);
-                return new ResultatMaj { Accepte = true, Installee = true, Code = "installee", Message = out1, Manifeste = m };
+                var message = "Mise a jour " + m.Version + " installee";
+                Log(message);
+                return new ResultatMaj { Accepte = true, Installee = true, Code = "installee", Message = message, Manifeste = m };
             }
-            catch (Exception e) { var m3 = "Installation de la mise a jour impossible : " + e.Message; Log(m3); return ResultatMaj.Non("erreur", m3); }
+            catch (Exception e) { var message = "Installation de la mise a jour impossible : " + e.Message; Log(message); return ResultatMaj.Non("erreur", message); }
         }
     }
 
