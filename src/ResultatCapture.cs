@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace ControleTemps
 {
     /// <summary>Résultat d'une capture (fenêtre ou poste entier).</summary>
@@ -29,7 +31,6 @@ namespace ControleTemps
         /// -1 is the starting value, distinct from any real packet count of zero or more.
         /// </summary>
         public long ManettePaquets = -1L;
-        public System.Collections.Generic.List<ResultatCapture> Autres =
-            new System.Collections.Generic.List<ResultatCapture>();
+        public List<ResultatCapture> Autres = new List<ResultatCapture>();
     }
 }

@@ -75,7 +75,6 @@ namespace ControleTemps
                 fileInfo.cbStruct = Marshal.SizeOf(typeof(WINTRUST_FILE_INFO));
                 fileInfo.pcwszFilePath = chemin;
                 IntPtr pFileInfo = Marshal.AllocHGlobal(fileInfo.cbStruct);
-                int res;
                 try
                 {
                     Marshal.StructureToPtr(fileInfo, pFileInfo, false);
@@ -89,8 +88,7 @@ namespace ControleTemps
                     data.dwProvFlags = 0x00001000; // WTD_CACHE_ONLY_URL_RETRIEVAL
                     // A handle of -1 means no interactive window. Any non-zero result is treated
                     // as not trusted.
-                    res = WinVerifyTrust(new IntPtr(-1), ref action, ref data);
-                    if (res != 0) { cache[chemin] = ""; return false; }
+                    if (WinVerifyTrust(new IntPtr(-1), ref action, ref data) != 0) { cache[chemin] = ""; return false; }
                 }
                 finally
                 {

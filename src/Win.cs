@@ -293,7 +293,7 @@ namespace ControleTemps
                     // deny-only state.
                     IntPtr ptr = Marshal.ReadIntPtr(tampon, tSid + i * tAttr);
                     if (ptr == IntPtr.Zero) continue;
-                    System.Security.Principal.SecurityIdentifier sid = new System.Security.Principal.SecurityIdentifier(ptr);
+                    SecurityIdentifier sid = new SecurityIdentifier(ptr);
                     if (sid.Value == "S-1-5-32-544") return true;
                 }
                 return false;
@@ -471,10 +471,7 @@ namespace ControleTemps
                 // Changing the session ID needs the TCB privilege. This is why the caller first
                 // checks that the service runs as SYSTEM.
                 if (!SetTokenInformation(dedie, 12 /* TokenSessionId */, ref id, 4))
-                {
-                    int err = Marshal.GetLastWin32Error();
-                    throw new Exception("SetTokenInformation(session) " + err);
-                }
+                    throw new Exception("SetTokenInformation(session) " + Marshal.GetLastWin32Error());
                 IntPtr retour = dedie;
                 // Ownership passes to the caller, which must close the handle. Zeroing dedie keeps
                 // the finally block from closing it.
@@ -537,9 +534,9 @@ namespace ControleTemps
                     // because it must not be set with a null block.
                     if (envBlock == IntPtr.Zero) flags = 0;
                 }
-                bool ok = CreateProcessAsUser(primary, null, cmd, IntPtr.Zero, IntPtr.Zero,
-                    false, flags, envBlock, null, ref si, out pi);
-                if (!ok) throw new Exception("CreateProcessAsUser " + Marshal.GetLastWin32Error());
+                if (!CreateProcessAsUser(primary, null, cmd, IntPtr.Zero, IntPtr.Zero,
+                        false, flags, envBlock, null, ref si, out pi))
+                    throw new Exception("CreateProcessAsUser " + Marshal.GetLastWin32Error());
 
                 if (!attendre) return true; // lance et oublie
 
