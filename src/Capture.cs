@@ -5,6 +5,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Windows.Automation;
 
 namespace ControleTemps
 {
@@ -168,17 +169,13 @@ namespace ControleTemps
         {
             try
             {
-                System.Windows.Automation.AutomationElement fenetre =
-                    System.Windows.Automation.AutomationElement.FromHandle(h);
-                System.Windows.Automation.AutomationElement barre = fenetre.FindFirst(
-                    System.Windows.Automation.TreeScope.Descendants,
-                    new System.Windows.Automation.PropertyCondition(
-                        System.Windows.Automation.AutomationElement.ControlTypeProperty,
-                        System.Windows.Automation.ControlType.Edit));
+                AutomationElement fenetre = AutomationElement.FromHandle(h);
+                AutomationElement barre = fenetre.FindFirst(TreeScope.Descendants,
+                    new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Edit));
                 if (barre == null) return;
                 object motif;
-                if (barre.TryGetCurrentPattern(System.Windows.Automation.ValuePattern.Pattern, out motif))
-                    r.Url = ((System.Windows.Automation.ValuePattern)motif).Current.Value ?? "";
+                if (barre.TryGetCurrentPattern(ValuePattern.Pattern, out motif))
+                    r.Url = ((ValuePattern)motif).Current.Value ?? "";
                 if (barre.Current.HasKeyboardFocus) r.UrlFiable = false;
             }
             catch (Exception) { }

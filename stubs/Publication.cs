@@ -3,6 +3,7 @@
 // signed with it in version.json, and the exe copied beside it, in the folder that the server
 // stand-in serves under /maj/.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -46,14 +47,14 @@ namespace ControleTemps.Stubs
             string sha;
             using (SHA256 h = SHA256.Create())
                 sha = BitConverter.ToString(h.ComputeHash(contenu)).Replace("-", "").ToLowerInvariant();
-            byte[] m = Encoding.UTF8.GetBytes(J.Ecrire(new System.Collections.Generic.Dictionary<string, object> {
+            byte[] m = Encoding.UTF8.GetBytes(J.Ecrire(new Dictionary<string, object> {
                 { "produit", MiseAJourSignee.ProduitAttendu }, { "version", version }, { "seq", seq },
                 { "sha256", sha }, { "taille", contenu.LongLength }, { "url", url },
                 { "publie_le", DateTimeOffset.UtcNow.ToUnixTimeSeconds() } }));
             ISigner s = SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
             s.Init(true, cle);
             s.BlockUpdate(m, 0, m.Length);
-            return J.Ecrire(new System.Collections.Generic.Dictionary<string, object> {
+            return J.Ecrire(new Dictionary<string, object> {
                 { "manifeste_b64", Convert.ToBase64String(m) },
                 { "signature_b64", Convert.ToBase64String(s.GenerateSignature()) } });
         }

@@ -10,8 +10,8 @@ using Xunit;
 namespace ControleTemps
 {
     /// <summary>
-    /// Les jobs de l'agent à travers Bac, comme le programme joint les parties, puis les
-    /// règles sur lesquelles ils reposent (TestsRegles.cs). Chaque test a son dossier de
+    /// Ce que fait l'agent, à travers Bac, comme le programme joint les parties, puis les
+    /// règles sur lesquelles cela repose (TestsRegles.cs). Chaque test a son dossier de
     /// données.
     /// </summary>
     public partial class Tests : IDisposable

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace ControleTemps
 {
-    /// <summary>Les règles sur lesquelles les jobs reposent.</summary>
+    /// <summary>Les règles sur lesquelles repose ce que fait l'agent.</summary>
     public partial class Tests
     {
         private static Regles Liste(string liste, string plus)
