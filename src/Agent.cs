@@ -294,15 +294,7 @@ namespace ControleTemps
                     { "autres", e.Autres }, { "usage", e.Usage.Secondes },
                     { "elements", e.Elements.Secondes }, { "marques", e.Marques } };
             }
-            try
-            {
-                Directory.CreateDirectory(Chemins.Dossier);
-                string tmp = Chemins.Etat + ".tmp";
-                File.WriteAllText(tmp, J.Ecrire(new Dictionary<string, object> { { "enfants", tous } }),
-                    new UTF8Encoding(false));
-                if (File.Exists(Chemins.Etat)) File.Delete(Chemins.Etat);
-                File.Move(tmp, Chemins.Etat);
-            }
+            try { MiseAJourSignee.EcrireAtomique(Chemins.Etat, J.Ecrire(new Dictionary<string, object> { { "enfants", tous } })); }
             catch (Exception x) { Journal.Ecrire("Etat non ecrit : " + x.Message); }
         }
     }

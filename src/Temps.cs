@@ -183,7 +183,7 @@ public class MiseAJourSignee
 
     /// <summary>Ecriture atomique d'un fichier texte : fichier temporaire
     /// puis remplacement.</summary>
-    private static void EcrireAtomique(string chemin, string texte)
+    internal static void EcrireAtomique(string chemin, string texte)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(chemin));
         string tmp = chemin + ".tmp";
